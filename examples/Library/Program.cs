@@ -10,7 +10,7 @@ namespace Weldatix.Examples.Library
 {
     /// <summary>
     /// One short run through the library: logging, an ordered table, interpolation and this
-    /// machine's information.
+    /// machine's information (through the WMI stand-in where the OS is not Windows).
     /// </summary>
     public class Program
     {
@@ -36,6 +36,9 @@ namespace Weldatix.Examples.Library
             Console.WriteLine("1000 as bytes: " + BitConverter.ToString(ByteUtils.ConvertToBytesInt32(1000)));
             Console.WriteLine("SQL literal: " + DBHelper.FormatString("O'Neil"));
             Console.WriteLine("MAC of 127.0.0.1: '" + SystemInfo.GetMACForIp("127.0.0.1") + "'");
+            Console.WriteLine("system: " + new SystemInfo());
+            Console.WriteLine("free space on C: " + WMIHelper.FreeSpace("C:") + " bytes");
+            Console.WriteLine("running processes: " + WMIHelper.RunningProcesses().Rows.Count);
 
             Logger.Singleton.AddMessage("example done");
             Logger.Singleton.Close();
