@@ -324,13 +324,14 @@ namespace Weldatix.Plugins.Autocad.O3dPlugin
                     }
 
                     // A fourth corner turns the record into a quad, which is emitted as a second
-                    // triangle (v2, v3, v4).
+                    // triangle (v3, v4, v1): the quad is split along its diagonal v1-v3, as in
+                    // AddSubDMesh.
                     int v4 = System.Math.Abs(face.GetVertexAt(3));
                     if (v4 > 0 && v4 != v1)
                     {
-                        faces.Add(vIndex + v2 - 1);
                         faces.Add(vIndex + v3 - 1);
                         faces.Add(vIndex + v4 - 1);
+                        faces.Add(vIndex + v1 - 1);
                     }
 
                     face.Dispose();
