@@ -78,6 +78,7 @@ namespace Weldatix.Tests
             Console.SetOut(output);
             int opened = 0;
             Form handled = null;
+            Exception failure = null;
             Timer timer = new Timer { Interval = 100 };
             timer.Tick += (s, e) =>
             {
@@ -85,7 +86,15 @@ namespace Weldatix.Tests
                 if (form != null && form != handled && form.Visible)
                 {
                     handled = form;
-                    forms[opened++](form);
+                    try
+                    {
+                        forms[opened++](form);
+                    }
+                    catch (Exception ex)
+                    {
+                        failure = ex;
+                        form.DialogResult = DialogResult.Cancel;
+                    }
                 }
             };
             timer.Start();
@@ -99,6 +108,8 @@ namespace Weldatix.Tests
                 Console.SetIn(stdin);
                 Console.SetOut(stdout);
             }
+            if (failure != null)
+                throw failure;
             Assert.Equal(forms.Length, opened);
             return output.ToString();
         }

@@ -78,7 +78,11 @@ namespace Weldatix.Examples.ExportHost
                 PolyFaceMesh polyFace = new PolyFaceMesh();
                 Add(tr, model, polyFace, "Walls");
                 foreach (Point3d p in new[] { new Point3d(0, 0, 3), new Point3d(4, 0, 3), new Point3d(4, 4, 3), new Point3d(0, 4, 3), new Point3d(2, 2, 6) })
-                    tr.AddNewlyCreatedDBObject(tr.GetObject(polyFace.AppendVertex(new PolyFaceMeshVertex(p)), OpenMode.ForRead), true);
+                {
+                    PolyFaceMeshVertex vertex = new PolyFaceMeshVertex(p);
+                    polyFace.AppendVertex(vertex);
+                    tr.AddNewlyCreatedDBObject(vertex, true);
+                }
                 polyFace.AppendFaceRecord(new FaceRecord(1, 2, 3, 4));
                 polyFace.AppendFaceRecord(new FaceRecord(1, -2, 5, 0));
 
