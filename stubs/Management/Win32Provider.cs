@@ -25,7 +25,7 @@ namespace System.Management
                         string khzFile = "/sys/devices/system/cpu/cpu" + i + "/cpufreq/cpuinfo_max_freq";
                         if (mhz == null && File.Exists(khzFile))
                             mhz = (long.Parse(File.ReadAllText(khzFile).Trim()) / 1000).ToString();
-                        ManagementObject cpu = New(className);
+                        ManagementObject cpu = new ManagementObject(className);
                         cpu["DeviceID"] = "CPU" + i;
                         cpu["Name"] = name;
                         cpu["CurrentClockSpeed"] = mhz == null ? (uint?)null : (uint)Math.Round(double.Parse(mhz, Globalization.CultureInfo.InvariantCulture));
@@ -33,7 +33,7 @@ namespace System.Management
                     }
                     break;
                 case "win32_logicalmemoryconfiguration":
-                    ManagementObject memory = New(className);
+                    ManagementObject memory = new ManagementObject(className);
                     memory["TotalPhysicalMemory"] = uint.Parse(Regex.Match(File.ReadAllText("/proc/meminfo"), @"MemTotal:\s*(\d+)").Groups[1].Value);
                     list.Add(memory);
                     break;
@@ -42,7 +42,7 @@ namespace System.Management
                     {
                         if (adapter.NetworkInterfaceType == NetworkInterfaceType.Loopback)
                             continue;
-                        ManagementObject config = New(className);
+                        ManagementObject config = new ManagementObject(className);
                         string mac = adapter.GetPhysicalAddress().ToString();
                         config["Description"] = adapter.Description;
                         config["IPEnabled"] = adapter.GetIPProperties().UnicastAddresses.Count > 0;
@@ -52,7 +52,7 @@ namespace System.Management
                     break;
                 case "win32_logicaldisk":
                     // Drive C: stands for the root file system; no other drive letter exists here.
-                    ManagementObject disk = New(className);
+                    ManagementObject disk = new ManagementObject(className);
                     disk["DeviceID"] = "C:";
                     disk["FreeSpace"] = (ulong)new DriveInfo("/").TotalFreeSpace;
                     list.Add(disk);
@@ -60,7 +60,7 @@ namespace System.Management
                 case "win32_process":
                     foreach (Process process in Process.GetProcesses())
                     {
-                        ManagementObject p = New(className);
+                        ManagementObject p = new ManagementObject(className);
                         p["Name"] = p["Caption"] = process.ProcessName;
                         p["ProcessId"] = (uint)process.Id;
                         p["ExecutablePath"] = null;
@@ -76,7 +76,7 @@ namespace System.Management
                     }
                     break;
                 case "win32_operatingsystem":
-                    ManagementObject os = New(className);
+                    ManagementObject os = new ManagementObject(className);
                     os["Name"] = Environment.OSVersion.VersionString;
                     list.Add(os);
                     break;
@@ -84,11 +84,6 @@ namespace System.Management
                     throw new ManagementException("Invalid class");
             }
             return list;
-        }
-
-        static ManagementObject New(string className)
-        {
-            return new ManagementObject(className);
         }
 
         static string CpuInfoField(string block, string field)
