@@ -156,6 +156,12 @@ namespace Weldatix.Tests
             Assert.True(handler.CanExecute(null));
             handler.Execute(null);
             Assert.Equal("O3DEXPORT ", doc.PendingInput);
+
+            // no drawing open: the plug-in still loads and the menu command does nothing
+            Application.DocumentManager.MdiActiveDocument = null;
+            new MenuManager().Initialize();
+            handler.Execute(null);
+            Assert.Equal("O3DEXPORT ", doc.PendingInput);
         }
 
         [Fact]
@@ -198,6 +204,8 @@ namespace Weldatix.Tests
             Face inBlock = null;
             Open("blocks", (tr, model) =>
             {
+                LayerTable layers = (LayerTable)tr.GetObject(model.Database.LayerTableId, OpenMode.ForRead);
+                ((LayerTableRecord)tr.GetObject(layers["Red"], OpenMode.ForWrite)).IsLocked = true;
                 BlockTable blocks = (BlockTable)tr.GetObject(model.Database.BlockTableId, OpenMode.ForWrite);
                 BlockTableRecord block = new BlockTableRecord { Name = "B" };
                 blocks.Add(block);

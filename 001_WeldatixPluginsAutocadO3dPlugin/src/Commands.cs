@@ -114,11 +114,12 @@ namespace Weldatix.Plugins.Autocad.O3dPlugin
                                 // Each block entity is opened for write in its own transaction so
                                 // it can be moved into world space by the block transform.
                                 // Aborting that transaction afterwards throws away the move, so
-                                // the drawing itself is not altered.
+                                // the drawing itself is not altered. An entity on a locked layer is
+                                // opened all the same, as the move is never kept.
                                 Transaction blockTransaction = db.TransactionManager.StartTransaction();
                                 try
                                 {
-                                    Entity blockEntity = (Entity)blockTransaction.GetObject(blockReferenceObjId, OpenMode.ForWrite);
+                                    Entity blockEntity = (Entity)blockTransaction.GetObject(blockReferenceObjId, OpenMode.ForWrite, false, true);
                                     blockEntity.TransformBy(br.BlockTransform);
 
                                     AddObject(mesh, blockTransaction, objectNr, blockEntity);
@@ -146,7 +147,6 @@ namespace Weldatix.Plugins.Autocad.O3dPlugin
                     }
 
                     StorageManager.Singleton.Save(mesh, lastExportPath);
-                    mesh.Dispose();
 
                     doc.Editor.WriteMessage("DONE!");
                 }
@@ -154,6 +154,10 @@ namespace Weldatix.Plugins.Autocad.O3dPlugin
             catch (System.Exception ex)
             {
                 doc.Editor.WriteMessage(ex.Message);
+            }
+            finally
+            {
+                mesh.Dispose();
             }
             // Re-arms the tessellation prompt for the next run. Within a single run it is asked at
             // most once, since CheckToShowOptionsForm clears this flag.

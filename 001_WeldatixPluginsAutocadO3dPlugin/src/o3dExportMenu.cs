@@ -11,7 +11,9 @@ namespace Weldatix.Plugins.Autocad.O3dPlugin
     {
         public void Initialize()
         {
-            Application.DocumentManager.MdiActiveDocument.Editor.WriteMessage("o3dPlugin loaded. To export go to Menu->Export->O3D or type O3DEXPORT");
+            // With no drawing open there is no command line to write to, but the menu is still hooked.
+            if (Application.DocumentManager.MdiActiveDocument != null)
+                Application.DocumentManager.MdiActiveDocument.Editor.WriteMessage("o3dPlugin loaded. To export go to Menu->Export->O3D or type O3DEXPORT");
             ComponentManager.ApplicationMenu.Opening += ApplicationMenu_Opening;
         }
 
@@ -74,7 +76,7 @@ namespace Weldatix.Plugins.Autocad.O3dPlugin
                         }
                     }
             }
-            catch (System.Exception ex) { Application.DocumentManager.MdiActiveDocument.Editor.WriteMessage("Error loading menu extension! " + ex.Message); }
+            catch (System.Exception ex) { if (Application.DocumentManager.MdiActiveDocument != null) Application.DocumentManager.MdiActiveDocument.Editor.WriteMessage("Error loading menu extension! " + ex.Message); }
         }
 
         System.Windows.Media.ImageSource GetIcon(string ico)
@@ -88,8 +90,8 @@ namespace Weldatix.Plugins.Autocad.O3dPlugin
             {
                 using (System.IO.Stream icoStream = new System.IO.FileStream(path, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.Read))
                 {
-                    var decoder = new System.Windows.Media.Imaging.IconBitmapDecoder(icoStream, System.Windows.Media.Imaging.BitmapCreateOptions.PreservePixelFormat, System.Windows.Media.Imaging.BitmapCacheOption.Default);
-                    // Only the first frame of the .ico is used, whatever sizes the file contains.
+                    var decoder = new System.Windows.Media.Imaging.IconBitmapDecoder(icoStream, System.Windows.Media.Imaging.BitmapCreateOptions.PreservePixelFormat, System.Windows.Media.Imaging.BitmapCacheOption.OnLoad);
+                    // OnLoad decodes the frames before the stream is closed. Only the first frame of the .ico is used, whatever sizes the file contains.
                     return decoder.Frames[0];
                 }
             }
@@ -122,7 +124,8 @@ namespace Weldatix.Plugins.Autocad.O3dPlugin
         public void Execute(object parameter)
         {
 
-            if (!string.IsNullOrEmpty(_command))
+            // With no drawing open there is no command line to send the command to.
+            if (!string.IsNullOrEmpty(_command) && Application.DocumentManager.MdiActiveDocument != null)
             {
                 Document acDoc = Application.DocumentManager.MdiActiveDocument;
                 // The trailing space acts as Enter to run the command. The three false arguments

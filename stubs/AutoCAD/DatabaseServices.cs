@@ -92,10 +92,21 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         public DBObject GetObject(ObjectId id, OpenMode mode)
         {
+            return GetObject(id, mode, false, false);
+        }
+
+        /// <summary>An entity on a locked layer opens for write only when forceOpenOnLockedLayer is set.</summary>
+        public DBObject GetObject(ObjectId id, OpenMode mode, bool openErased, bool forceOpenOnLockedLayer)
+        {
             if (id.IsNull)
                 throw new ArgumentNullException("id");
             if (mode == OpenMode.ForWrite)
+            {
+                Entity entity = id.Object as Entity;
+                if (entity != null && !forceOpenOnLockedLayer && entity.IsOnLockedLayer)
+                    throw new InvalidOperationException("eOnLockedLayer");
                 Record(id.Object);
+            }
             return id.Object;
         }
 
@@ -208,6 +219,11 @@ namespace Autodesk.AutoCAD.DatabaseServices
             }
         }
 
+        public bool Has(string key)
+        {
+            return records.Any(r => string.Equals(((SymbolTableRecord)r.Object).Name, key, StringComparison.OrdinalIgnoreCase));
+        }
+
         public ObjectId Add(SymbolTableRecord value)
         {
             records = Own(records, value);
@@ -231,6 +247,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
     public class LayerTableRecord : SymbolTableRecord
     {
         public Color Color { get; set; }
+
+        public bool IsLocked { get; set; }
     }
 
     public class BlockTableRecord : SymbolTableRecord, IEnumerable
@@ -259,6 +277,15 @@ namespace Autodesk.AutoCAD.DatabaseServices
         {
             get { return layer; }
             set { RecordUndo(); layer = value; }
+        }
+
+        internal bool IsOnLockedLayer
+        {
+            get
+            {
+                LayerTable layers = Database == null ? null : (LayerTable)Database.LayerTableId.Object;
+                return layers != null && layers.Has(layer) && ((LayerTableRecord)layers[layer].Object).IsLocked;
+            }
         }
 
         /// <summary>Moves every point of the entity, its sub-objects included.</summary>
