@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Threading;
 using System.Xml;
 using Xunit;
 using Weldatix.IO;
@@ -49,6 +50,12 @@ namespace Weldatix.Tests
             Assert.True(File.Exists(Path.Combine(root, "moved/sub/b.txt")));
             Assert.False(System.IO.Directory.Exists(Path.Combine(root, "src")));
             Assert.Throws<ArgumentException>(() => Directory.Copy(Path.Combine(root, "none"), Path.Combine(root, "n2"), false));
+
+            // the move falls back to copying (a file stands in the way) and a file can't be copied
+            Write("target", "in the way");
+            using (new FileStream(Write("moved/sub/c.txt", "c"), FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+                Assert.Throws<IOException>(() => Directory.Move(Path.Combine(root, "moved"), Path.Combine(root, "target")));
+            Assert.Equal("c", File.ReadAllText(Path.Combine(root, "moved/sub/c.txt")));
         }
 
         FileCache Configure(string entry, string localId, string remoteId, params string[] log)
@@ -115,6 +122,7 @@ namespace Weldatix.Tests
                 Assert.Equal(1, FileSync.Singleton.Count);
                 FileSync.Close(Path.Combine(root, "c.txt"), s);
                 Assert.Throws<FileNotFoundException>(() => FileSync.Copy(a, b));
+                Assert.Throws<FileNotFoundException>(() => FileSync.Open(a, FileMode.Open));
                 Assert.Equal(0, FileSync.Singleton.Count);
                 Assert.False(File.Exists(a));
                 Assert.Equal(new[] {
@@ -127,6 +135,28 @@ namespace Weldatix.Tests
                 FileSync.Singleton.FileLocked -= locked;
                 FileSync.Singleton.FileUnlocked -= unlocked;
             }
+
+            // a lock held for over 20 minutes is taken over by a thread that waits for it
+            string held = Write("held.txt", "h");
+            FileStream first = FileSync.Open(held, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
+            FileSync.Singleton.Values[0].InsertTime = DateTime.Now.AddMinutes(-21);
+            Exception failure = null;
+            Thread waiter = new Thread(() =>
+            {
+                try
+                {
+                    FileSync.Close(held, FileSync.Open(held, FileMode.Open, FileAccess.Read, FileShare.ReadWrite));
+                }
+                catch (Exception e)
+                {
+                    failure = e;
+                }
+            });
+            waiter.Start();
+            Assert.True(waiter.Join(10000));
+            Assert.Null(failure);
+            FileSync.Close(held, first);
+            Assert.Equal(0, FileSync.Singleton.Count);
         }
     }
 }

@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.IO;
+using System.Threading.Tasks;
 using Xunit;
 using Weldatix.Collection;
 using Weldatix.Data;
@@ -49,6 +50,10 @@ namespace Weldatix.Tests
             while (e.MoveNext())
                 seen.Add(e.Key + "=" + e.Value);
             Assert.Equal(new[] { "c=9", "b=3" }, seen);
+            seen.Clear();
+            foreach (DictionaryEntry entry in table)
+                seen.Add(entry.Key + "=" + entry.Value);
+            Assert.Equal(new[] { "c=9", "b=3" }, seen);
         }
 
         [Fact]
@@ -69,6 +74,7 @@ namespace Weldatix.Tests
             for (int i = 0; i < 2 * logger.LoggerCapacity + 1; i++)
                 logger.AddMessage("x");
             logger.LogFileName = null;
+            logger.AddMessage("not in a file");
             Assert.Equal(new[] { "MESSAGE:m", "received", "WARNING:w", "received", "ERROR:e", "received" }, events.GetRange(0, 6));
             string[] lines = File.ReadAllLines(file);
             Assert.Equal(2 * logger.LoggerCapacity + 4, lines.Length);
@@ -84,6 +90,11 @@ namespace Weldatix.Tests
             new Counted();
             Assert.Equal(before + 2, InstanceCounterManager.GetNrOfInstances("Counted"));
             Assert.Equal(0, InstanceCounterManager.GetNrOfInstances("NeverBuilt"));
+
+            // counts changed on several threads at once are all kept
+            before = InstanceCounterManager.GetNrOfInstances(typeof(LibraryTests));
+            Parallel.For(0, 400000, i => InstanceCounterManager.IncrementInstances(typeof(LibraryTests)));
+            Assert.Equal(before + 400000, InstanceCounterManager.GetNrOfInstances(typeof(LibraryTests)));
         }
 
         [Fact]

@@ -46,6 +46,16 @@ namespace Weldatix.Tests
         }
 
         [Fact]
+        public void ThreadMonitorListsEveryProcessItCanFind()
+        {
+            int pid = Process.GetCurrentProcess().Id;
+            Assert.StartsWith("process: ", ThreadMonitor.GetWorikingThreads(pid));
+            Assert.Contains(" id: " + pid + "\n", ThreadMonitor.GetAllWorikingThreads());
+            ThreadMonitor.ListAllWorikingThreads();
+            new ThreadMonitor(1).ListWorikingThreads();
+        }
+
+        [Fact]
         public void GetMACForIpFindsTheAdapterOfAnAddress()
         {
             foreach (NetworkInterface adapter in NetworkInterface.GetAllNetworkInterfaces())
@@ -117,7 +127,7 @@ namespace Weldatix.Tests
                 {
                     Console.SetOut(console);
                 }
-                Assert.Contains("Win32Shutdown asked with flags 2", output.ToString());
+                Assert.Contains("Win32Shutdown asked with flags 1", output.ToString());
             }
             finally
             {

@@ -58,6 +58,7 @@ namespace Weldatix.Tests
             Assert.Equal("bad", e.Message);
             Assert.Equal(new[] { 1 }, calls);
             RemoteEmptyEventWrapper.SafeFireEvent(null);
+            new RemoteEmptyEventWrapper().FireEmptyEvent();
         }
     }
 }

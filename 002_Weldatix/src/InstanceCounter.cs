@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Runtime.CompilerServices;
 
 namespace Weldatix
 {
@@ -32,6 +33,9 @@ namespace Weldatix
         /// </summary>
         static Dictionary<string, int> instancesCounters = new Dictionary<string,int>();
 
+        // The finalizer thread decrements while other threads construct, so the counters are
+        // changed under the class's lock.
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public static void IncrementInstances(Type classType) {
             if (instancesCounters.ContainsKey(classType.Name)) {
                 instancesCounters[classType.Name] = instancesCounters[classType.Name] + 1;
@@ -41,12 +45,14 @@ namespace Weldatix
             }
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public static void DecrementInstances(Type classType) {
             // Assumes IncrementInstances already ran for this type. An unknown name throws
             // KeyNotFoundException.
             instancesCounters[classType.Name] = instancesCounters[classType.Name] - 1;
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public static int GetNrOfInstances(string classType) {
             if (instancesCounters.ContainsKey(classType)) {
                 return instancesCounters[classType];

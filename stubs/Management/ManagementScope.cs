@@ -118,6 +118,10 @@ namespace System.Management
                     result.Add(instance);
             return result;
         }
+
+        public void Dispose()
+        {
+        }
     }
 
     public class ObjectReadyEventArgs : EventArgs

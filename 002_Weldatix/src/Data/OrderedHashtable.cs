@@ -121,7 +121,7 @@ namespace Weldatix.Data
 
 		public object Current {			
 			get {
-				return table[i];
+				return Entry;
 			}
 		}
 

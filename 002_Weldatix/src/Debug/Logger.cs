@@ -63,6 +63,7 @@ namespace Weldatix.Debug
                 if (writer != null)
                 {
                     writer.Close();
+                    writer = null;
                 }
                 logFileName = value;
                 if (logFileName != null)

@@ -33,8 +33,11 @@ namespace Weldatix.IO
                     //file exist wit the same name of directory -> delete file
                     System.IO.File.Delete(destinationDir);
                 }
-                //copy directory from source to dest
-                Copy(sourceDir, destinationDir, true);
+                //copy directory from source to dest; the source stays when a file was not copied
+                if (!Copy(sourceDir, destinationDir, true))
+                {
+                    throw new IOException("Error copying " + sourceDir + " to " + destinationDir);
+                }
                 //remove source directory
                 System.IO.Directory.Delete(sourceDir, true);
             }
@@ -50,39 +53,41 @@ namespace Weldatix.IO
         public static void CreateRecursiv(DirectoryInfo dir)
         {
             // Creates missing parents first, from the root down. A path with no existing ancestor
-            // reaches a null Parent.
+            // stops at the root, whose Parent is null, and dir.Create then fails.
             if (!dir.Exists)
             {
-                CreateRecursiv(dir.Parent);
+                if (dir.Parent != null)
+                    CreateRecursiv(dir.Parent);
                 dir.Create();
             }
         }
 
         /// <summary>
         /// Does not overwrite, so existing destination files are logged as errors and kept.
+        /// Returns false when a file was not copied.
         /// </summary>
-        public static void Copy(string sourceDir, string destinationDir, bool recursive)
+        public static bool Copy(string sourceDir, string destinationDir, bool recursive)
         {
-            Copy(sourceDir, destinationDir, recursive, false);
+            return Copy(sourceDir, destinationDir, recursive, false);
         }
 
-        public static void Copy(string sourceDir, string destinationDir, bool recursive, bool overwrite)
+        public static bool Copy(string sourceDir, string destinationDir, bool recursive, bool overwrite)
         {
             DirectoryInfo sourceDirInfo;
             FileInfo[] files;
             DirectoryInfo[] dirs;
             string dest = "";
-            //Create the destination directory if necessary
-            if (!System.IO.Directory.Exists(destinationDir))
-            {
-                // The destination is created before the source is checked, so a missing source
-                // still leaves an empty destination directory.
-                System.IO.Directory.CreateDirectory(destinationDir);
-            }
+            bool copied = true;
+            // The source is checked first, so a missing source leaves no destination directory.
             sourceDirInfo = new DirectoryInfo(sourceDir);
             if (!sourceDirInfo.Exists)
             {
                 throw new ArgumentException("source dir doesn't exist -> " + sourceDir);
+            }
+            //Create the destination directory if necessary
+            if (!System.IO.Directory.Exists(destinationDir))
+            {
+                System.IO.Directory.CreateDirectory(destinationDir);
             }
             //Get a list of files in the source directory
             files = sourceDirInfo.GetFiles();
@@ -98,13 +103,14 @@ namespace Weldatix.IO
                 {
                     // A failed file is logged and skipped, and the copy continues.
                     log.Error("Error copying file " + oFileInfo.FullName + " to " + dest);
+                    copied = false;
                 }
             }
             //Free System resources
             files = null;
             if (!recursive)
             {
-                return;
+                return copied;
             }
             //if recursive is true call Copy recursively on for each subdirectory
             dirs = sourceDirInfo.GetDirectories();
@@ -113,11 +119,15 @@ namespace Weldatix.IO
                 dest = System.IO.Path.Combine(destinationDir, oDir.Name);
                 // Subdirectories are copied after all the files at this level, with the same
                 // overwrite flag.
-                Copy(oDir.FullName, dest, recursive, overwrite);
+                if (!Copy(oDir.FullName, dest, recursive, overwrite))
+                {
+                    copied = false;
+                }
             }
             //Free System resources
             dirs = null;
             sourceDirInfo = null;
+            return copied;
         }
     }
 }

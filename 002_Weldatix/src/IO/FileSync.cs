@@ -72,9 +72,17 @@ namespace Weldatix.IO
 		void LockFile(string path, FileSyncMode mode) {
 			// The path is normalised so relative and absolute spellings of one file share a lock.
 			path = Path.GetFullPath(path);
-			if (!fileOpenMap.ContainsKey(path)) {
-				FileSyncEntry entry = new FileSyncEntry(path, mode);
-				fileOpenMap[path] = entry;
+			FileSyncEntry entry;
+			bool free;
+			// Looking up and taking the path is one step, so two threads cannot both find it free.
+			lock (fileOpenMap) {
+				free = !fileOpenMap.ContainsKey(path);
+				if (free) {
+					fileOpenMap[path] = new FileSyncEntry(path, mode);
+				}
+				entry = (FileSyncEntry)fileOpenMap[path];
+			}
+			if (free) {
 				try {
 					if (FileLocked != null) {
 						FileLocked(path, mode);
@@ -83,14 +91,11 @@ namespace Weldatix.IO
 				catch(Exception e) {
 					Console.WriteLine(e.ToString());
 				}
-				// The entry is entered on the locking thread. Monitor.Exit in UnlockFile must run
-				// on the same thread, or it throws SynchronizationLockException.
+				// The entry is entered on the locking thread; UnlockFile exits it only on that thread.
 				System.Threading.Monitor.Enter(entry);
 			}
 			else {
 				//file locked...
-				FileSyncEntry entry = (FileSyncEntry)fileOpenMap[path];
-				
 				try {
 					if (FileWaiting != null) {
 						FileWaiting(path, mode);
@@ -113,11 +118,16 @@ namespace Weldatix.IO
 		
 		void UnlockFile(string path) {	
 			path = Path.GetFullPath(path);
-			if (fileOpenMap.ContainsKey(path)) {
-				FileSyncEntry value = (FileSyncEntry)fileOpenMap[path];
-				// The entry is removed before the event fires, so FileUnlocked handlers can lock
-				// the file again.
-				fileOpenMap.Remove(path);
+			FileSyncEntry value = null;
+			lock (fileOpenMap) {
+				if (fileOpenMap.ContainsKey(path)) {
+					value = (FileSyncEntry)fileOpenMap[path];
+					// The entry is removed before the event fires, so FileUnlocked handlers can lock
+					// the file again.
+					fileOpenMap.Remove(path);
+				}
+			}
+			if (value != null) {
 				try {
 					if (FileUnlocked != null) {
 						FileUnlocked(value.filePath, value.Mode);
@@ -126,7 +136,10 @@ namespace Weldatix.IO
 				catch(Exception e) {
 					Console.WriteLine(e.ToString());
 				}
-				System.Threading.Monitor.Exit(value);
+				// A waiter that releases an expired entry does not hold its monitor.
+				if (System.Threading.Monitor.IsEntered(value)) {
+					System.Threading.Monitor.Exit(value);
+				}
 			}
 		}
 		#endregion
@@ -134,18 +147,36 @@ namespace Weldatix.IO
 		#region Internal Functions
 		FileStream _Open(string path, FileMode mode) {
 			LockFile(path, FileSyncMode.Open);
-			// If File.Open throws, the lock taken just before stays held until it expires.
-			return File.Open(path, mode);
+			// If File.Open throws, the lock taken just before is released again.
+			try {
+				return File.Open(path, mode);
+			}
+			catch {
+				UnlockFile(path);
+				throw;
+			}
 		}
 		
 		FileStream _Open(string path, FileMode mode, FileAccess fileAccess) {
 			LockFile(path, FileSyncMode.Open);
-			return File.Open(path, mode, fileAccess);
+			try {
+				return File.Open(path, mode, fileAccess);
+			}
+			catch {
+				UnlockFile(path);
+				throw;
+			}
 		}
 		
 		FileStream _Open(string path, FileMode mode, FileAccess fileAccess, FileShare fileShare) {
 			LockFile(path, FileSyncMode.Open);
-			return File.Open(path, mode, fileAccess, fileShare);
+			try {
+				return File.Open(path, mode, fileAccess, fileShare);
+			}
+			catch {
+				UnlockFile(path);
+				throw;
+			}
 		}
 
 		/// <summary>

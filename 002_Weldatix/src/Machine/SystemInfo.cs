@@ -190,11 +190,11 @@ namespace Weldatix.Machine
 
                 return;
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-                // Any failure leaves a fixed 1024 rather than zero, so callers cannot tell a
-                // failed read from a real value.
-                memory = 1024;
+                // A failed read is logged and leaves zero, which no real reading gives.
+                log.Error(ex.ToString());
+                memory = 0;
             }
 		}
 

@@ -35,13 +35,13 @@ namespace Weldatix.Machine
         /// </summary>
         ulong currentMemoryAvaible;     //Memoria
         decimal currentDiskUsage;       //Disco
-        float[] currentNetworkUsage;    //Rete
+        float[] currentNetworkUsage = new float[0];    //Rete
 
         //Contatori per la lettura dei valori di sistema
         PerformanceCounter[] cpuCounterList;        //Cpu
         PerformanceCounter memoryCounter;           //Memoria
         PerformanceCounter diskCounter;             //Disco 
-        PerformanceCounter[]  networkCounterList;   //Rete
+        PerformanceCounter[]  networkCounterList = new PerformanceCounter[0];   //Rete
 
         //Controllo relativo alle misure effettuate
         int misureMask;
@@ -162,6 +162,8 @@ namespace Weldatix.Machine
             //Prepara la lista delle CPU
             currentCpuUsage = new decimal[cpuNumber];
             cpuCounterList = new PerformanceCounter[cpuNumber];
+            u_oldCPU = new ulong[cpuNumber];
+            u_oldNano = new ulong[cpuNumber];
             // Processor instances are named "0", "1", ...; cpuNumber must not exceed the
             // processors present or the counter fails on first read.
             for(int i = 0; i < cpuNumber; i++)       
@@ -177,8 +179,8 @@ namespace Weldatix.Machine
             PerformanceCounterCategory[] cats = PerformanceCounterCategory.GetCategories();
             foreach (PerformanceCounterCategory cat in cats)
             {
-                // If this category is missing, networkCounterList stays null and enabling NetUsage
-                // throws in ComputeTotalMisure and on every tick.
+                // If this category is missing, networkCounterList stays empty and no network
+                // usage is measured.
                 if (cat.CategoryName == "Network Interface")
                 {
                     //Prepara le misure per la rete;
@@ -319,24 +321,47 @@ namespace Weldatix.Machine
             //Memoria
             if ((HashMonitorMask(SystemMonitorMisureMask.MemoryUsage)))
             {
-                // Unlike the CPU loop, failures here and below are not caught and end the tick
-                // before Update fires.
-                sample = memoryCounter.NextSample();
-                currentMemoryAvaible = (ulong)sample.RawValue;
+                // As in the CPU loop, a failed read gives zero and the tick goes on.
+                try
+                {
+                    sample = memoryCounter.NextSample();
+                    currentMemoryAvaible = (ulong)sample.RawValue;
+                }
+                catch (Exception)
+                {
+                    currentMemoryAvaible = 0;
+                }
             }
             
             //Disco
             if ((HashMonitorMask(SystemMonitorMisureMask.DiskUsage)))
             {
-                sample = diskCounter.NextSample();
-                currentDiskUsage = GetDiskPercentValue(sample.RawValue, sample.TimeStamp100nSec);
+                try
+                {
+                    // The timestamp is the base and the raw value the disk time.
+                    sample = diskCounter.NextSample();
+                    currentDiskUsage = GetDiskPercentValue(sample.TimeStamp100nSec, sample.RawValue);
+                }
+                catch (Exception)
+                {
+                    currentDiskUsage = 0;
+                }
             }
 
             //Rete
             if ((HashMonitorMask(SystemMonitorMisureMask.NetUsage)))
             {
                 for (int i = 0; i < networkCounterList.Length; i++)
-                    currentNetworkUsage[i] = networkCounterList[i].NextValue();
+                {
+                    try
+                    {
+                        currentNetworkUsage[i] = networkCounterList[i].NextValue();
+                    }
+                    catch (Exception)
+                    {
+                        currentNetworkUsage[i] = 0;
+                    }
+                }
             }
 
             //Richiama il metodo di update

@@ -61,20 +61,26 @@ namespace Weldatix.Machine {
 				log.Error("null allProc");
 			}
 			foreach(Process proc in allProc) {
-				ProcessThreadCollection myThreads = proc.Threads;
-				log.Debug("process: " + proc.ProcessName + " id: " + proc.Id);
-				if(myThreads == null) {
-					log.Error("myThreads is null. This is not implemented under mono");
-					return;
-				}
-				foreach(ProcessThread thread in myThreads) {
-					DateTime startTime = thread.StartTime;
-					TimeSpan cpuTime = thread.TotalProcessorTime;
-					int priority = thread.BasePriority;
-					log.Debug("  thread:  " + thread.Id);
-					log.Debug("    started: " + startTime.ToString());
-					log.Debug("    CPU time: " + cpuTime);
-					log.Debug("    priority: " + priority);
+				// A process that has exited, or whose threads this account may not read, is logged
+				// and the pass goes on with the next one.
+				try {
+					ProcessThreadCollection myThreads = proc.Threads;
+					log.Debug("process: " + proc.ProcessName + " id: " + proc.Id);
+					if(myThreads == null) {
+						log.Error("myThreads is null. This is not implemented under mono");
+						return;
+					}
+					foreach(ProcessThread thread in myThreads) {
+						DateTime startTime = thread.StartTime;
+						TimeSpan cpuTime = thread.TotalProcessorTime;
+						int priority = thread.BasePriority;
+						log.Debug("  thread:  " + thread.Id);
+						log.Debug("    started: " + startTime.ToString());
+						log.Debug("    CPU time: " + cpuTime);
+						log.Debug("    priority: " + priority);
+					}
+				} catch(Exception e) {
+					log.Error("Cannot list the threads of process " + proc.Id + ": " + e.Message);
 				}
 			}
 			return;
@@ -92,21 +98,27 @@ namespace Weldatix.Machine {
 			foreach(Process proc in allProc) {
 				// A pid of -1 selects every process.
 				if(pid == -1 || pid == proc.Id) {
-					ProcessThreadCollection myThreads = proc.Threads;
-					strAllThreads += "process: " + proc.ProcessName + " id: " + proc.Id + "\n";
-					if(myThreads == null) {
-						return "myThreads is null. This is not implemented under mono";
-					}
-					foreach(ProcessThread thread in myThreads) {
-						DateTime startTime = thread.StartTime;
-						TimeSpan cpuTime = thread.TotalProcessorTime;
-						int priority = thread.BasePriority;
-						ThreadState state = thread.ThreadState;
-						strAllThreads += "  thread:  " + thread.Id + "\n";
-						strAllThreads += "    started: " + startTime.ToString() + "\n";
-						strAllThreads += "    CPU time: " + cpuTime + "\n";
-						strAllThreads += "    priority: " + priority + "\n";
-						strAllThreads += "    thread state: " + state.ToString() + "\n";
+					// A process that has exited, or whose threads this account may not read, gets a line
+					// that says so, and the listing goes on.
+					try {
+						ProcessThreadCollection myThreads = proc.Threads;
+						strAllThreads += "process: " + proc.ProcessName + " id: " + proc.Id + "\n";
+						if(myThreads == null) {
+							return "myThreads is null. This is not implemented under mono";
+						}
+						foreach(ProcessThread thread in myThreads) {
+							DateTime startTime = thread.StartTime;
+							TimeSpan cpuTime = thread.TotalProcessorTime;
+							int priority = thread.BasePriority;
+							ThreadState state = thread.ThreadState;
+							strAllThreads += "  thread:  " + thread.Id + "\n";
+							strAllThreads += "    started: " + startTime.ToString() + "\n";
+							strAllThreads += "    CPU time: " + cpuTime + "\n";
+							strAllThreads += "    priority: " + priority + "\n";
+							strAllThreads += "    thread state: " + state.ToString() + "\n";
+						}
+					} catch(Exception e) {
+						strAllThreads += "process id: " + proc.Id + " not readable: " + e.Message + "\n";
 					}
 				}
 			}
@@ -120,22 +132,27 @@ namespace Weldatix.Machine {
 			ProcessThreadCollection myThreads = proc.Threads;
 
 			log.Debug("process: " + proc.ProcessName + " id: " + proc.Id);
-			foreach(ProcessThread thread in myThreads) {
-				DateTime startTime = thread.StartTime;
-				TimeSpan cpuTime = thread.TotalProcessorTime;
-				int priority = thread.BasePriority;
-				ThreadState state = thread.ThreadState;
+			// A thread that exits while it is read, or can't be read, ends this pass, not the monitor.
+			try {
+				foreach(ProcessThread thread in myThreads) {
+					DateTime startTime = thread.StartTime;
+					TimeSpan cpuTime = thread.TotalProcessorTime;
+					int priority = thread.BasePriority;
+					ThreadState state = thread.ThreadState;
 
-				// The first pass flags every thread because the id list starts empty.
-				if(!oldThreadsIds.Contains(thread.Id))
-					log.Debug("!!!New thread");
+					// The first pass flags every thread because the id list starts empty.
+					if(!oldThreadsIds.Contains(thread.Id))
+						log.Debug("!!!New thread");
 
-				log.Debug("  thread:  " + thread.Id);
-				log.Debug("    started: " + startTime.ToString());
-				log.Debug("    CPU time: " + cpuTime);
-				log.Debug("    priority: " + priority);
-				log.Debug("    thread state: " + state.ToString());
-				newOldThreadsIds.Add(thread.Id);
+					log.Debug("  thread:  " + thread.Id);
+					log.Debug("    started: " + startTime.ToString());
+					log.Debug("    CPU time: " + cpuTime);
+					log.Debug("    priority: " + priority);
+					log.Debug("    thread state: " + state.ToString());
+					newOldThreadsIds.Add(thread.Id);
+				}
+			} catch(Exception e) {
+				log.Error("Cannot list the working threads: " + e.Message);
 			}
 			// Replacing the list means ids are compared only with the last snapshot, so exited
 			// threads drop out.

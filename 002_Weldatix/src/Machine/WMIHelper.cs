@@ -76,6 +76,8 @@ namespace Weldatix.Machine {
             {
                 processFound++;
             }
+            processCollection.Dispose();
+            searcher.Dispose();
             return processFound;
         }
         /// <summary>
@@ -111,6 +113,8 @@ namespace Weldatix.Machine {
                     row["Path"] = processManagementObject["ExecutablePath"].ToString();
                 processTable.Rows.Add(row);
             }
+            processCollection.Dispose();
+            searcher.Dispose();
             return processTable;
         }
 
@@ -202,7 +206,8 @@ namespace Weldatix.Machine {
                 System.Threading.Thread.Sleep(500);
                 timeout += 1;
             }
-            if (timeout != 10)
+            // The loop ends here only once the call has completed.
+            if (completionEvent.IsComplete)
             {
                 //Finally, check if all OK with returnValue property
                 if (completionEvent.ReturnObject.Properties["returnValue"].Value.ToString() == "0")
@@ -230,7 +235,8 @@ namespace Weldatix.Machine {
             observer.ObjectReady += new ObjectReadyEventHandler(completionEvent.Done);
             // The escaped name cannot break out of the quoted WQL literal.
             procCol = getProcessCollection("Select * from Win32_Process Where Name = '" + escapeWql(ProcessName) + "'", machine);
-            if (procCol == null)
+            // A name that matches no process has nothing to terminate.
+            if (procCol == null || procCol.Count == 0)
             {
                 if (notify != null)
                     notify(true, "no process present");
@@ -256,7 +262,8 @@ namespace Weldatix.Machine {
                 System.Threading.Thread.Sleep(500);
                 timeout += 1;            
             }
-            if (timeout != 10)
+            // The loop ends here only once the call has completed.
+            if (completionEvent.IsComplete)
             {
                 //Finally, check if all OK with returnValue property
                 if (completionEvent.ReturnObject.Properties["returnValue"].Value.ToString() == "0")
@@ -296,8 +303,8 @@ namespace Weldatix.Machine {
 
             foreach (ManagementObject osin in os)
             {
-                // Win32Shutdown arguments in order: Flags and Reserved.
-                String[] arglist = { "2", "0" };
+                // Win32Shutdown arguments in order: Flags (1 shuts down, 2 would reboot) and Reserved.
+                String[] arglist = { "1", "0" };
                 osin.InvokeMethod("Win32Shutdown", arglist);
             }
         }

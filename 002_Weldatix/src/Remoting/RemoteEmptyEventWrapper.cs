@@ -6,7 +6,8 @@ namespace Weldatix.Remoting
     {
         public void FireEmptyEvent()
         {
-            Event();
+            if (Event != null)
+                Event();
         }
 
         /// <summary>
