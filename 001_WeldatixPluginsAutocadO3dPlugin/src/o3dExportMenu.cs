@@ -91,7 +91,8 @@ namespace Weldatix.Plugins.Autocad.O3dPlugin
                 using (System.IO.Stream icoStream = new System.IO.FileStream(path, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.Read))
                 {
                     var decoder = new System.Windows.Media.Imaging.IconBitmapDecoder(icoStream, System.Windows.Media.Imaging.BitmapCreateOptions.PreservePixelFormat, System.Windows.Media.Imaging.BitmapCacheOption.OnLoad);
-                    // OnLoad decodes the frames before the stream is closed. Only the first frame of the .ico is used, whatever sizes the file contains.
+                    // OnLoad decodes the frames before the stream is closed. Only the first frame
+                    // of the .ico is used, whatever sizes the file contains.
                     return decoder.Frames[0];
                 }
             }
