@@ -540,10 +540,10 @@ namespace Weldatix.Plugins.Autocad.O3dPlugin
         /// </summary>
         private static ObjectLayer GetLayer(ObjectMesh mesh, string layerName)
         {
-            int lineIndex = mesh.Layers.IndexOf(layerName);
+            int layerIndex = mesh.Layers.IndexOf(layerName);
 
             ObjectLayer layer;
-            if (lineIndex == -1)
+            if (layerIndex == -1)
             {
                 layer = new ObjectLayer();
                 layer.Name = layerName;
@@ -563,7 +563,7 @@ namespace Weldatix.Plugins.Autocad.O3dPlugin
             }
             else
             {
-                layer = mesh.Layers[lineIndex];
+                layer = mesh.Layers[layerIndex];
             }
 
             return layer;

@@ -31,12 +31,12 @@ namespace Weldatix.Mathematics
                 {
                     if (j != i)
                     {
-                        li = li * ((x) - (pointCouple[j * 2])) / ((pointCouple[i * 2]) - (pointCouple[j * 2]));
+                        li = li * (x - pointCouple[j * 2]) / (pointCouple[i * 2] - pointCouple[j * 2]);
                     }
 
                 }
 
-                l += li * (pointCouple[i * 2 + 1]);
+                l += li * pointCouple[i * 2 + 1];
             }
 
             return l;

@@ -34,7 +34,7 @@ namespace Weldatix.Remoting
                 {
                     try
                     {
-                        badHandler = (RemoteEmptyEventHandler)Handler;
+                        badHandler = Handler;
                         badHandler();
                     }
                     catch (Exception ex)

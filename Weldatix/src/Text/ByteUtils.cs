@@ -9,7 +9,7 @@ namespace Weldatix.Text
     /// </summary>
     public class ByteUtils
     {
-        private static string objLock = Convert.ToString("lock");
+        private static string objLock = "lock";
         private static MemoryStream ms32 = null;
         private static BinaryWriter writer32 = null;
         private static BinaryReader reader32 = null;
