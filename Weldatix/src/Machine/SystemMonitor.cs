@@ -98,11 +98,11 @@ namespace Weldatix.Machine
         /// <summary>
         /// Windows NT la prima subsample di un conatore per alcuni di questi informazioni non rileva nessun risultato.
         /// </summary>
-        ulong[] u_oldCPU = new ulong[32];
+        ulong[] u_oldCPU;
         /// <summary>
         /// Windows NT la prima subsample di un conatore per alcuni di questi informazioni non rileva nessun risultato.
         /// </summary>
-        ulong[] u_oldNano = new ulong[32];
+        ulong[] u_oldNano;
 
         /// <summary>
         /// Imposta/Restituisce l'intervallo di Update del monitor (misurato in millisecondi)
